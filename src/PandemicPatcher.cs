@@ -81,6 +81,7 @@ public class PandemicPatcher
             {
                 var repackExe = Path.Combine(tempDir, "i2_repack.exe");
                 ExtractResource(asm, "i2_repack.exe", repackExe);
+                if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(repackExe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
                 var translationsJson = Path.Combine(tempDir, "translations.json");
                 ExtractResource(asm, "translations.json", translationsJson);
