@@ -41,6 +41,7 @@ public class PandemicPatcher
     public bool PatchAll(string assetsPath, Action<string> log, Action<double> progress)
     {
         var asm = Assembly.GetExecutingAssembly();
+        AssetsManager? am = null;
 
         try
         {
@@ -103,8 +104,9 @@ public class PandemicPatcher
 
                 using (var proc = System.Diagnostics.Process.Start(psi)!)
                 {
+                    var stderrTask = proc.StandardError.ReadToEndAsync();
                     var stdout = proc.StandardOutput.ReadToEnd();
-                    var stderr = proc.StandardError.ReadToEnd();
+                    var stderr = stderrTask.Result;
                     proc.WaitForExit();
 
                     if (proc.ExitCode != 0)
@@ -151,7 +153,7 @@ public class PandemicPatcher
             var classdataPath = Path.Combine(Path.GetTempPath(), "PF_classdata.tpk");
             ExtractResource(asm, "classdata.tpk", classdataPath);
 
-            var am = new AssetsManager();
+            am = new AssetsManager();
             am.LoadClassPackage(classdataPath);
 
             // Loads the file that step 1 just moved into place, so this must run after that move.
@@ -190,8 +192,9 @@ public class PandemicPatcher
                 texBase["m_Height"].AsInt = m.AtlasHeight;
                 // With RGBA32 and a single mip, the raw atlas must hold Width × Height × 4 bytes.
                 // For example, 2048 × 1024 × 4 = 8,388,608.
-                texBase["m_TextureFormat"].AsInt = 1; // RGBA32
+                texBase["m_TextureFormat"].AsInt = 4; // RGBA32
                 texBase["m_MipCount"].AsInt = 1;
+                texBase["m_CompleteImageSize"].AsUInt = (uint)atlasData.Length;
                 texBase["image data"].AsByteArray = atlasData;
 
                 try
@@ -418,6 +421,7 @@ public class PandemicPatcher
         {
             // Any failure returns false. A half-patched file is overwritten from the backup on the
             // next run.
+            am?.UnloadAll();
             log($"CHYBA: {ex.Message}");
             log($"Stack: {ex.StackTrace}");
             return false;

@@ -82,7 +82,8 @@ public class PatchAllTests : IDisposable
             var tex = am.GetBaseField(after, patched.GetAssetInfo(m.Texture)!);
             Assert.Equal(m.Width, tex["m_Width"].AsInt);
             Assert.Equal(m.Height, tex["m_Height"].AsInt);
-            Assert.Equal(1, tex["m_TextureFormat"].AsInt);
+            Assert.Equal(4, tex["m_TextureFormat"].AsInt);
+            Assert.Equal((uint)Resource(m.Name + "_atlas.raw").Length, tex["m_CompleteImageSize"].AsUInt);
             Assert.Equal(1, tex["m_MipCount"].AsInt);
             Assert.Equal(Resource(m.Name + "_atlas.raw"), tex["image data"].AsByteArray);
             Assert.Equal(0ul, tex["m_StreamData"]["offset"].AsULong);
