@@ -276,32 +276,32 @@ public class PandemicPatcher
                 // after it still match the original bytes.
                 WriteInt32(rawBytes, off, (int)fi["pointSize"]);
                 off += 4;
-                WriteFloat(rawBytes, off, (float)(double)fi["scale"]);
+                WriteFloat(rawBytes, off, (float)fi["scale"]);
                 off += 4;
                 off += 4; // m_TabMultiple
-                WriteFloat(rawBytes, off, (float)(double)fi["lineHeight"]);
+                WriteFloat(rawBytes, off, (float)fi["lineHeight"]);
                 off += 4;
-                WriteFloat(rawBytes, off, (float)(double)fi["ascentLine"]);
+                WriteFloat(rawBytes, off, (float)fi["ascentLine"]);
                 off += 4;
-                WriteFloat(rawBytes, off, (float)(double)fi["capLine"]);
+                WriteFloat(rawBytes, off, (float)fi["capLine"]);
                 off += 4;
-                WriteFloat(rawBytes, off, (float)(double)fi["meanLine"]);
+                WriteFloat(rawBytes, off, (float)fi["meanLine"]);
                 off += 4;
-                WriteFloat(rawBytes, off, (float)(double)fi["baseline"]);
+                WriteFloat(rawBytes, off, (float)fi["baseline"]);
                 off += 4;
-                WriteFloat(rawBytes, off, (float)(double)fi["descentLine"]);
+                WriteFloat(rawBytes, off, (float)fi["descentLine"]);
                 off += 4;
                 // Skips 16 bytes between descentLine and underlineOffset. The constant is used
                 // only for its size.
                 off += CHAR_STRUCT_SIZE; // Strikethrough
-                WriteFloat(rawBytes, off, (float)(double)fi["underlineOffset"]);
+                WriteFloat(rawBytes, off, (float)fi["underlineOffset"]);
                 off += 4;
-                WriteFloat(rawBytes, off, (float)(double)fi["underlineThickness"]);
+                WriteFloat(rawBytes, off, (float)fi["underlineThickness"]);
                 off += 4;
-                WriteFloat(rawBytes, off, (float)(double)fi["strikethroughOffset"]);
+                WriteFloat(rawBytes, off, (float)fi["strikethroughOffset"]);
                 off += 4;
                 off += 4; // m_Padding
-                WriteFloat(rawBytes, off, (float)(double)fi["tabWidth"]);
+                WriteFloat(rawBytes, off, (float)fi["tabWidth"]);
                 off += 4;
 
                 int glyphArrayStart = off;
@@ -322,16 +322,16 @@ public class PandemicPatcher
                     // written twice, once as floats and once as ints.
                     int base_ = 4 + gi * GLYPH_STRUCT_SIZE;
                     BitConverter.GetBytes((uint)g["index"]).CopyTo(newGlyphs, base_);
-                    BitConverter.GetBytes((float)(double)g["w"]).CopyTo(newGlyphs, base_ + 4);
-                    BitConverter.GetBytes((float)(double)g["h"]).CopyTo(newGlyphs, base_ + 8);
-                    BitConverter.GetBytes((float)(double)g["bearingX"]).CopyTo(newGlyphs, base_ + 12);
-                    BitConverter.GetBytes((float)(double)g["bearingY"]).CopyTo(newGlyphs, base_ + 16);
-                    BitConverter.GetBytes((float)(double)g["advance"]).CopyTo(newGlyphs, base_ + 20);
+                    BitConverter.GetBytes((float)g["w"]).CopyTo(newGlyphs, base_ + 4);
+                    BitConverter.GetBytes((float)g["h"]).CopyTo(newGlyphs, base_ + 8);
+                    BitConverter.GetBytes((float)g["bearingX"]).CopyTo(newGlyphs, base_ + 12);
+                    BitConverter.GetBytes((float)g["bearingY"]).CopyTo(newGlyphs, base_ + 16);
+                    BitConverter.GetBytes((float)g["advance"]).CopyTo(newGlyphs, base_ + 20);
                     BitConverter.GetBytes((int)g["x"]).CopyTo(newGlyphs, base_ + 24);
                     BitConverter.GetBytes((int)g["y"]).CopyTo(newGlyphs, base_ + 28);
                     BitConverter.GetBytes((int)g["w"]).CopyTo(newGlyphs, base_ + 32);
                     BitConverter.GetBytes((int)g["h"]).CopyTo(newGlyphs, base_ + 36);
-                    BitConverter.GetBytes((float)(double)g["scale"]).CopyTo(newGlyphs, base_ + 40);
+                    BitConverter.GetBytes((float)g["scale"]).CopyTo(newGlyphs, base_ + 40);
                     BitConverter.GetBytes((int)g["atlasIndex"]).CopyTo(newGlyphs, base_ + 44);
                     BitConverter.GetBytes(0).CopyTo(newGlyphs, base_ + 48);
                 }
@@ -357,7 +357,7 @@ public class PandemicPatcher
                     BitConverter.GetBytes(1).CopyTo(newChars, base_);
                     BitConverter.GetBytes((uint)c["unicode"]).CopyTo(newChars, base_ + 4);
                     BitConverter.GetBytes((uint)c["glyphIndex"]).CopyTo(newChars, base_ + 8);
-                    BitConverter.GetBytes((float)1.0).CopyTo(newChars, base_ + 12);
+                    BitConverter.GetBytes(1.0f).CopyTo(newChars, base_ + 12);
                 }
 
                 int afterCharsPos = charTablePos + oldCharArraySize;
