@@ -291,9 +291,8 @@ public class PandemicPatcher
                 off += 4;
                 WriteFloat(rawBytes, off, (float)fi["descentLine"]);
                 off += 4;
-                // Skips 16 bytes between descentLine and underlineOffset. The constant is used
-                // only for its size.
-                off += CHAR_STRUCT_SIZE; // Strikethrough
+                // Skips 16 bytes between descentLine and underlineOffset.
+                off += 16; // Strikethrough
                 WriteFloat(rawBytes, off, (float)fi["underlineOffset"]);
                 off += 4;
                 WriteFloat(rawBytes, off, (float)fi["underlineThickness"]);
